@@ -123,7 +123,7 @@ internal sealed class MainForm : Form, IPeer
         var restart = new Button { Text = "重启代理", Font = F_UiSmall, FlatStyle = FlatStyle.System, Location = new Point(608, 10), Size = new Size(78, 26) };
         restart.Click += (_, _) => RestartAgent();
         var open = new LinkLabel { Text = "打开站内网页版", Font = F_UiSmall, AutoSize = true, Location = new Point(700, 15), LinkColor = C_Accent };
-        open.LinkClicked += (_, _) => { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://www.nettool.example/tools/net/") { UseShellExecute = true }); } catch { } };
+        open.LinkClicked += (_, _) => { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://www.nettools.example/tools/net/") { UseShellExecute = true }); } catch { } };
         header.Controls.AddRange(new Control[] { title, sub, _pill, portLbl, _agentPort, restart, open });
 
         // ---- 左侧连接面板 ----
@@ -342,6 +342,7 @@ internal sealed class MainForm : Form, IPeer
         _btnConn.Click += (_, _) => ToggleConnect();
         _btnSend.Click += (_, _) => SendCurrent(false);
         _btnLoop.Click += (_, _) => ToggleLoop();
+        _ckWrap.CheckedChanged += (_, _) => _log.WordWrap = _ckWrap.Checked;
         _ckPause.CheckedChanged += (_, _) =>
         {
             _paused = _ckPause.Checked;
