@@ -66,7 +66,7 @@ internal static class Compat
     /// <summary>Ends the wait with OperationCanceledException when the token fires.</summary>
     static async Task<T> Until<T>(Task<T> work, CancellationToken ct)
     {
-        var cancelled = new TaskCompletionSource<T>();
+        var cancelled = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
         using (ct.Register(() => cancelled.TrySetCanceled(ct)))
             return await await Task.WhenAny(work, cancelled.Task).ConfigureAwait(false);
     }
