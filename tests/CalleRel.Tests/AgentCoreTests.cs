@@ -15,9 +15,7 @@ public sealed class AgentCoreTests
     [Fact]
     public async Task TcpClientExchangesDataAndDisconnects()
     {
-        var server = new TcpListener(IPAddress.Loopback, 0);
-        server.Start();
-        int port = ((IPEndPoint)server.LocalEndpoint).Port;
+        var server = Listen(out int port);
         _ui.Open($$"""{"t":"open","id":"ui","proto":"tcp-client","host":"127.0.0.1","port":{{port}}}""");
         using var remote = server.AcceptTcpClient();
         var opened = _ui.Next(CoreEventKind.Opened);
@@ -90,9 +88,7 @@ public sealed class AgentCoreTests
         Assert.Equal("远端地址或端口为空", Fails("""{"t":"open","id":"ui","proto":"tcp-client","host":"","port":80}"""));
         Assert.Equal("本地监听端口为空", Fails("""{"t":"open","id":"ui","proto":"tcp-server","localPort":70000}"""));
 
-        var busy = new TcpListener(IPAddress.Loopback, 0);
-        busy.Start();
-        int port = ((IPEndPoint)busy.LocalEndpoint).Port;
+        var busy = Listen(out int port);
         Assert.Contains("端口已被占用", Fails($$"""{"t":"open","id":"ui","proto":"tcp-server","bindHost":"127.0.0.1","localPort":{{port}}}"""));
         busy.Stop();
     }

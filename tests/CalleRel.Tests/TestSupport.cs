@@ -8,12 +8,18 @@ namespace CalleRel.Tests;
 
 static class TestSupport
 {
-    public static int FreePort()
+    /// <summary>A started listener on a free loopback port.</summary>
+    public static TcpListener Listen(out int port)
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        port = ((IPEndPoint)l.LocalEndpoint).Port;
+        return l;
+    }
+
+    public static int FreePort()
+    {
+        Listen(out int port).Stop();
         return port;
     }
 

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
@@ -66,9 +65,8 @@ public sealed class WindowTests : IDisposable
         Assert.Contains("代理运行中：127.0.0.1:" + port, Http(port));
         Assert.True(Refused(_agentPort));
 
-        var busy = new TcpListener(IPAddress.Loopback, 0);
-        busy.Start();
-        Get<TextBox>("_agentPort").Text = ((IPEndPoint)busy.LocalEndpoint).Port.ToString();
+        var busy = Listen(out int busyPort);
+        Get<TextBox>("_agentPort").Text = busyPort.ToString();
         FindButton("重启代理").PerformClick();
         Pump(() => Log.Contains("启动失败"));
         Assert.Equal("代理未启动", Get<Label>("_pill").Text);
@@ -196,10 +194,9 @@ public sealed class WindowTests : IDisposable
 
     NetworkStream Connect()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
+        var listener = Listen(out int port);
         Get<TextBox>("_host").Text = "127.0.0.1";
-        Get<NumericUpDown>("_port").Value = ((IPEndPoint)listener.LocalEndpoint).Port;
+        Get<NumericUpDown>("_port").Value = port;
         var accepted = listener.AcceptTcpClientAsync();
         Click("_btnConn");
         var client = Await(accepted);
