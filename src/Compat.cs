@@ -46,7 +46,6 @@ internal static class Compat
         /// <summary>A grey hint drawn over the box while it is empty.</summary>
         public string PlaceholderText
         {
-            get => box.Controls.OfType<Label>().FirstOrDefault()?.Text ?? "";
             set
             {
                 var hint = box.Controls.OfType<Label>().FirstOrDefault();
