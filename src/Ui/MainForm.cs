@@ -455,7 +455,7 @@ internal sealed class MainForm : Form, IPeer
         // the agent as not running.
         _server.Stop();
         StartAgent(p);
-        AppendLine(new LogItem { Kind = "sys", Text = "代理已重启，监听 127.0.0.1:" + p, Ts = _core.Now });
+        if (_server.Running) AppendLine(new LogItem { Kind = "sys", Text = "代理已重启，监听 127.0.0.1:" + p, Ts = _core.Now });
     }
 
     void SetPill(bool ok, string text)

@@ -62,6 +62,7 @@ public sealed class WindowTests : IDisposable
         int port = FreePort();
         Get<TextBox>("_agentPort").Text = port.ToString();
         FindButton("重启代理").PerformClick();
+        Pump(() => Log.Contains("代理已重启，监听 127.0.0.1:" + port));
         Assert.Contains("代理运行中：127.0.0.1:" + port, Http(port));
         Assert.True(Refused(_agentPort));
 
@@ -69,6 +70,7 @@ public sealed class WindowTests : IDisposable
         Get<TextBox>("_agentPort").Text = busyPort.ToString();
         FindButton("重启代理").PerformClick();
         Pump(() => Log.Contains("启动失败"));
+        Assert.DoesNotContain("代理已重启，监听 127.0.0.1:" + busyPort, Log);
         Assert.Equal("代理未启动", Get<Label>("_pill").Text);
         busy.Stop();
     }
