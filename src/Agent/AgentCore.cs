@@ -116,13 +116,13 @@ internal sealed class AgentCore
     public void DetachPeer(IPeer peer)
     {
         string[] ids;
-        // Keys are collected under the lock and each channel is looked up again, because another
+        // Keys are collected under the lock and each channel is taken out again, because another
         // thread may have closed it in between.
         lock (_lock) ids = _channels.Where(kv => ReferenceEquals(kv.Value.Peer, peer)).Select(kv => kv.Key).ToArray();
         foreach (var key in ids)
         {
             Channel? ch;
-            lock (_lock) _channels.TryGetValue(key, out ch);
+            lock (_lock) _channels.Remove(key, out ch);
             if (ch is not null) Shutdown(ch, "page-closed", silent: true);
         }
     }
@@ -220,13 +220,13 @@ internal sealed class AgentCore
         catch (OperationCanceledException)
         {
             SafeClose(sock);
-            RemoveChannel(peer, id);
+            RemoveChannel(peer, id, ch);
             _ = Fail(peer, null, 0, "连接超时（5 秒）：" + host + ":" + port + "，检查地址、端口与防火墙");
         }
         catch (Exception ex)
         {
             SafeClose(sock);
-            RemoveChannel(peer, id);
+            RemoveChannel(peer, id, ch);
             _ = Fail(peer, null, 0, "TCP 连接失败：" + Describe(ex));
         }
     }
@@ -250,7 +250,7 @@ internal sealed class AgentCore
         }
         catch (Exception ex)
         {
-            RemoveChannel(peer, id);
+            RemoveChannel(peer, id, ch);
             _ = Fail(peer, null, 0, "监听失败：" + Describe(ex));
         }
     }
@@ -333,7 +333,7 @@ internal sealed class AgentCore
         catch (Exception ex)
         {
             try { udp?.Dispose(); } catch { }
-            RemoveChannel(peer, id);
+            RemoveChannel(peer, id, ch);
             _ = Fail(peer, null, 0, "UDP 打开失败：" + Describe(ex));
         }
     }
@@ -351,7 +351,7 @@ internal sealed class AgentCore
                 var n = await conn.Socket!.ReceiveAsync(buf, SocketFlags.None, ch.Cts.Token).ConfigureAwait(false);
                 // A read of 0 bytes means the remote side ended the connection gracefully.
                 if (n <= 0) break;
-                ch.Rx += n;
+                Interlocked.Add(ref ch.Rx, n);
                 await EmitData(ch, conn.Id, buf.AsSpan(0, n).ToArray()).ConfigureAwait(false);
             }
         }
@@ -388,6 +388,10 @@ internal sealed class AgentCore
                 await EmitData(ch, connId, res.Buffer).ConfigureAwait(false);
             }
         }
+        // A reset left by an ICMP port-unreachable for an earlier send does not end the channel,
+        // and any other error while it is open is reported.
+        catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset && !ch.Closed) { _ = UdpLoop(ch, udp, connId); }
+        catch (Exception ex) when (!ch.Closed) { _ = Fail(ch.Peer, ch, connId, "UDP 接收中断：" + Describe(ex)); }
         catch { /* socket closed */ }
     }
 
@@ -443,9 +447,11 @@ internal sealed class AgentCore
         }
     }
 
-    private void RemoveChannel(IPeer peer, string id)
+    private void RemoveChannel(IPeer peer, string id, Channel ch)
     {
-        lock (_lock) _channels.Remove(Key(peer, id));
+        // A reopen may already have put a new channel under this key; only this one's entry goes.
+        lock (_lock)
+            if (_channels.TryGetValue(Key(peer, id), out var cur) && ReferenceEquals(cur, ch)) _channels.Remove(Key(peer, id));
     }
 
     private Task Fail(IPeer peer, Channel? ch, ushort connId, string message)

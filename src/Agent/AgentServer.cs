@@ -277,7 +277,7 @@ internal sealed class WsPeer : IPeer
                         // Handler failures are returned as an error message carrying the request's
                         // id, if it had one.
                         await SendTextAsync(new JsonObject
-                        { ["t"] = "error", ["id"] = (string?)node?["id"], ["msg"] = ex.Message }
+                        { ["t"] = "error", ["id"] = node?["id"]?.DeepClone(), ["msg"] = ex.Message }
                             .ToJsonString()).ConfigureAwait(false);
                     }
                 }
@@ -311,7 +311,7 @@ internal sealed class WsPeer : IPeer
             if (_closed || _ws.State != WebSocketState.Open) return;
             await _ws.SendAsync(new ArraySegment<byte>(data), type, true, _cts.Token).ConfigureAwait(false);
         }
-        catch (Exception) { _closed = true; }
+        catch (Exception) { await CloseAsync("send-failed").ConfigureAwait(false); }
         finally { _gate.Release(); }
     }
 

@@ -16,6 +16,12 @@ public sealed class AgentCoreTests
     public async Task TcpClientExchangesDataAndDisconnects()
     {
         var server = Listen(out int port);
+        // A first attempt hangs on a listener whose queue is full, and the same id is reopened.
+        var full = new TcpListener(IPAddress.Loopback, 0);
+        full.Start(0);
+        using var queued = new TcpClient();
+        queued.Connect((IPEndPoint)full.LocalEndpoint);
+        _ui.Open($$"""{"t":"open","id":"ui","proto":"tcp-client","host":"127.0.0.1","port":{{((IPEndPoint)full.LocalEndpoint).Port}}}""");
         _ui.Open($$"""{"t":"open","id":"ui","proto":"tcp-client","host":"127.0.0.1","port":{{port}}}""");
         using var remote = server.AcceptTcpClient();
         var opened = _ui.Next(CoreEventKind.Opened);
@@ -28,10 +34,13 @@ public sealed class AgentCoreTests
         var rx = _ui.Next(CoreEventKind.Received);
         Assert.Equal("pong", Encoding.ASCII.GetString(rx.Data!));
 
+        // The stale attempt's timeout leaves the live channel closable.
+        Assert.StartsWith("连接超时（5 秒）", _ui.Next(CoreEventKind.Failed).Message);
         _ui.Core.CloseChannel(_ui, "ui", "closed", false);
         _ui.Next(CoreEventKind.Closed, e => e.Message == "closed");
         Assert.Equal(0, s.Read(new byte[1], 0, 1));
         server.Stop();
+        full.Stop();
     }
 
     [Fact]

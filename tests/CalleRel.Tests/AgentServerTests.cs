@@ -1,4 +1,5 @@
 using System.Net.WebSockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using CalleRel.Agent;
@@ -10,13 +11,15 @@ namespace CalleRel.Tests;
 /// <summary>The agent as a web page sees it.</summary>
 public sealed class AgentServerTests : IDisposable
 {
-    readonly AgentServer _server = new(new AgentCore());
+    readonly AgentCore _core = new();
+    readonly AgentServer _server;
     readonly int _port = FreePort();
 
     readonly List<string> _log = new();
 
     public AgentServerTests()
     {
+        _server = new AgentServer(_core);
         _server.Log += msg => { lock (_log) _log.Add(msg); };
         _server.Start(_port);
     }
@@ -66,11 +69,15 @@ public sealed class AgentServerTests : IDisposable
         await SendText(ws, "not json");
         await SendText(ws, """{"t":5,"id":"bad"}""");
         Assert.Equal("bad", (string)(await Expect(ws, "error"))["id"]!);
+        await SendText(ws, """{"t":5,"id":7}""");
+        Assert.Equal(7, (int)(await Expect(ws, "error"))["id"]!);
 
         ws.Abort();
         var deadline = DateTime.UtcNow.AddSeconds(5);
         while (!Refused(tcpPort) && DateTime.UtcNow < deadline) await Task.Delay(50);
         Assert.True(Refused(tcpPort));
+        // Gone from the core too, not only shut.
+        Assert.Empty((System.Collections.IDictionary)typeof(AgentCore).GetField("_channels", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_core)!);
     }
 
     static Task SendText(ClientWebSocket ws, string text) =>
