@@ -685,10 +685,15 @@ internal sealed class MainForm : Form, IPeer
         }
 
         var targets = SelectedTargets();
+        // A server with no connected clients has nowhere to send, so no TX line is logged either.
+        if (targets.Count == 0)
+        {
+            if (!silent) AppendLine(new LogItem { Kind = "err", Ts = _core.Now, Text = "还没有客户端接入" });
+            return;
+        }
         foreach (ushort c in targets) _core.Send(this, c, data);
 
-        // Bytes are counted once per target. For example, 10 bytes sent to 3 clients add 30, and
-        // with no connected clients nothing is sent and nothing is counted.
+        // Bytes are counted once per target. For example, 10 bytes sent to 3 clients add 30.
         _txBytes += (long)data.Length * targets.Count;
         UpdateStats();
         // A connection number is shown only when one client was picked out of several.
@@ -1010,7 +1015,10 @@ internal sealed class MainForm : Form, IPeer
             char c = text[i];
             if (c != '\\' || i + 1 >= text.Length)
             {
-                list.AddRange(Encoding.UTF8.GetBytes(c.ToString()));
+                // A surrogate pair is encoded as one character, so text outside the BMP keeps its bytes.
+                int len = char.IsSurrogatePair(text, i) ? 2 : 1;
+                list.AddRange(Encoding.UTF8.GetBytes(text.Substring(i, len)));
+                i += len - 1;
                 continue;
             }
             char next = text[++i];
