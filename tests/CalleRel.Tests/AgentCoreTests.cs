@@ -35,7 +35,7 @@ public sealed class AgentCoreTests
         Assert.Equal("pong", Encoding.ASCII.GetString(rx.Data!));
 
         // The stale attempt's timeout leaves the live channel closable.
-        Assert.StartsWith("连接超时（5 秒）", _ui.Next(CoreEventKind.Failed).Message);
+        Assert.StartsWith("连接超时（5 秒）", _ui.Next(CoreEventKind.Failed, ms: 10000).Message);
         _ui.Core.CloseChannel(_ui, "ui", "closed", false);
         _ui.Next(CoreEventKind.Closed, e => e.Message == "closed");
         Assert.Equal(0, s.Read(new byte[1], 0, 1));

@@ -67,9 +67,9 @@ sealed class LocalPeer : IPeer
 
     public void Open(string json) => Core.HandleJson(this, System.Text.Json.Nodes.JsonNode.Parse(json));
 
-    public CoreEvent Next(CoreEventKind kind, Func<CoreEvent, bool>? when = null)
+    public CoreEvent Next(CoreEventKind kind, Func<CoreEvent, bool>? when = null, int ms = 5000)
     {
-        while (_events.TryTake(out var e, 5000))
+        while (_events.TryTake(out var e, ms))
             if (e.Kind == kind && (when is null || when(e))) return e;
         throw new TimeoutException("no " + kind + " event");
     }
