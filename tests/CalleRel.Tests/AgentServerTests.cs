@@ -1,5 +1,4 @@
 using System.Net.WebSockets;
-using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using CalleRel.Agent;
@@ -77,7 +76,7 @@ public sealed class AgentServerTests : IDisposable
         while (!Refused(tcpPort) && DateTime.UtcNow < deadline) await Task.Delay(50);
         Assert.True(Refused(tcpPort));
         // Gone from the core too, not only shut.
-        Assert.Empty((System.Collections.IDictionary)typeof(AgentCore).GetField("_channels", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_core)!);
+        Assert.Empty(Field<System.Collections.IDictionary>(_core, "_channels"));
     }
 
     static Task SendText(ClientWebSocket ws, string text) =>

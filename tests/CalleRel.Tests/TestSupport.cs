@@ -34,6 +34,10 @@ static class TestSupport
         return r.ReadToEnd();
     }
 
+    /// <summary>A private field of the object, read by reflection.</summary>
+    public static T Field<T>(object obj, string name) =>
+        (T)obj.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(obj)!;
+
     public static bool Refused(int port)
     {
         try { using var c = new TcpClient("127.0.0.1", port); return false; }

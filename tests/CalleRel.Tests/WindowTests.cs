@@ -28,7 +28,7 @@ public sealed class WindowTests : IDisposable
         _form.Dispose();
     }
 
-    T Get<T>(string field) => (T)typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_form)!;
+    T Get<T>(string field) => Field<T>(_form, field);
     string Log => Get<RichTextBox>("_log").Text;
     void Click(string button) => Get<Button>(button).PerformClick();
 
