@@ -1051,7 +1051,7 @@ internal sealed class MainForm : Form, IPeer
 
     // ---------------------------------------------------------- IPeer
 
-    string? IPeer.Id => "local";
+    string IPeer.Id => "local";
     /// <summary>
     /// This peer discards outgoing JSON and binary frames, because the window reacts to core events
     /// instead.
