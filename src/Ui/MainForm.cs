@@ -102,7 +102,7 @@ internal sealed class MainForm : Form, IPeer
 
     void BuildUi()
     {
-        Text = "ZENRELIN 网络调试助手 v1.0.0";
+        Text = "ZENRELIN 网络调试助手 v" + AppInfo.Version;
         BackColor = C_Bg;
         ForeColor = C_Ink;
         Font = F_Ui;
@@ -722,7 +722,7 @@ internal sealed class MainForm : Form, IPeer
         string s = _tx.Text;
         if (_txHex.Checked) return ParseHex(s);
         // The second argument only sizes the byte list up front.
-        byte[] body = _ckEsc.Checked ? EscapeOf(s, _tx.Text.Length) : Encoding.UTF8.GetBytes(s);
+        byte[] body = _ckEsc.Checked ? EscapeOf(s, s.Length) : Encoding.UTF8.GetBytes(s);
         // CRLF is appended only in text mode and only to non-empty content. For example, "AT" is
         // sent as 41 54 0D 0A, while HEX mode sends exactly the parsed bytes.
         if (_ckCrlf.Checked && body.Length > 0)
@@ -1009,7 +1009,7 @@ internal sealed class MainForm : Form, IPeer
     /// </summary>
     internal static byte[] EscapeOf(string text, int hint)
     {
-        var list = new System.Collections.Generic.List<byte>(Math.Max(16, hint));
+        var list = new List<byte>(Math.Max(16, hint));
         for (int i = 0; i < text.Length; i++)
         {
             char c = text[i];
