@@ -131,8 +131,7 @@ internal sealed class AgentServer : IDisposable
                 "Sec-WebSocket-Accept: " + acceptKey + "\r\n\r\n";
             // The 101 response must be fully written before the stream is handed to the WebSocket,
             // which owns it from then on.
-            var respBytes = Encoding.ASCII.GetBytes(resp);
-            await ns.WriteAsync(respBytes, ct).ConfigureAwait(false);
+            await ns.WriteAsync(Encoding.ASCII.GetBytes(resp), ct).ConfigureAwait(false);
             await ns.FlushAsync(ct).ConfigureAwait(false);
 
             var ws = WebSocket.CreateFromStream(ns, new WebSocketCreationOptions
@@ -213,7 +212,7 @@ internal sealed class AgentServer : IDisposable
         b.AppendLine();
         b.AppendLine("代理运行中：127.0.0.1:" + Port);
         b.AppendLine("本机网卡：");
-        foreach (var (name, label) in AgentCore.IfaceList()) b.AppendLine("  " + label);
+        foreach (var (_, label) in AgentCore.IfaceList()) b.AppendLine("  " + label);
         b.AppendLine();
         b.AppendLine("网页使用：https://www.nettools.example/tools/net/");
         b.AppendLine("桌面使用：直接在本窗口里填地址与端口即可");
